@@ -1,0 +1,40 @@
+/*
+ * Loads one party's standings each time the app reports this page appearing, filling a new view
+ * model and then copying the party name into the title.
+ */
+using System;
+using DrabeFen.ViewModels;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace DrabeFen.Pages
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class PartyStandingsPage : ContentPage
+    {
+        readonly int PartyId;
+
+        public PartyStandingsPage(int partyId)
+        {
+            this.PartyId = partyId;
+            InitializeComponent();
+
+            this.BindingContext = new PartyStandingsViewModel();
+            // The event fires for every page in the app, so the handler compares the page with
+            // itself first.
+            Application.Current.PageAppearing += OnPageAppearing;
+        }
+
+        public async void OnPageAppearing(object sender, Page e)
+        {
+            if (e == this)
+            {
+                var viewModel = (PartyStandingsViewModel)BindingContext;
+                await viewModel.LoadStandings(PartyId);
+
+                // Runs only after loading completes.
+                Title = viewModel.PartyName;
+            }
+        }
+    }
+}
