@@ -258,7 +258,7 @@ namespace ConsoleHost
             elements = new List<(Element, string, int)>();
             Page page = TopPage;
             fieldNames = new Dictionary<Element, string>();
-            foreach (Page shown in PopupNavigation.Instance.PopupStack.Prepend(page))
+            foreach (Page shown in Enumerable.Prepend(PopupNavigation.Instance.PopupStack, page))
                 foreach (FieldInfo field in shown.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
                     if (field.GetValue(shown) is Element named)
                         fieldNames.TryAdd(named, field.Name);
@@ -297,7 +297,7 @@ namespace ConsoleHost
                         lines.Add(HasTap(label) ? "<" + name + ">" : name);
                     break;
                 case Button button:
-                    name = button.Text;
+                    name = string.IsNullOrEmpty(button.Text) ? NameOf(button) : button.Text;
                     lines.Add("[" + name + "]" + (button.IsEnabled ? "" : " (disabled)"));
                     break;
                 case Entry entry:
