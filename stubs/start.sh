@@ -13,6 +13,6 @@ rm -f stubs/gameserver.crt
 dotnet stubs/GameServer/bin/Debug/net10.0/GameServer.dll --proxy-port "$port" --cert stubs/gameserver.crt --seed stubs/seed.json >stubs/gameserver.log 2>&1 &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
-while [ ! -s stubs/gameserver.crt ] || ! grep -q "Game server" stubs/gameserver.log; do sleep 0.2; done
+while ! grep -q "Game server" stubs/gameserver.log; do kill -0 $server || { cat stubs/gameserver.log; exit 1; }; sleep 0.2; done
 export HTTPS_PROXY="http://127.0.0.1:$port" SSL_CERT_FILE="$PWD/stubs/gameserver.crt"
 dotnet stubs/ConsoleHost/bin/Debug/net10.0/ConsoleHost.dll

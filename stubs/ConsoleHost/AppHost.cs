@@ -41,6 +41,8 @@ namespace ConsoleHost
 
         public AppHost()
         {
+            if (System.Globalization.CultureInfo.CurrentUICulture.Name == "")
+                System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = new System.Globalization.CultureInfo("en-US");
             Loop.Invoke(() =>
             {
                 Device.PlatformServices = new PlatformServices(Loop);
@@ -85,6 +87,7 @@ namespace ConsoleHost
                     App.appleSignInService.Callback(Uri.UnescapeDataString(reply.Substring(scheme.Length)));
                 else
                     App.appleSignInService.Fail();
+                returnedFromBrowser = true;
             }, null);
         }
 
@@ -135,7 +138,27 @@ namespace ConsoleHost
             return Screen();
         }
 
-        private void Settle() => Loop.WaitUntilSettled(() => !dialogs.IsEmpty);
+        /// <summary>
+        /// Waits for the app; when the browser has closed meanwhile, the app comes back to the
+        /// front once the reply is handled, and its page appears again.
+        /// </summary>
+        private void Settle()
+        {
+            Loop.WaitUntilSettled(() => !dialogs.IsEmpty);
+            if (returnedFromBrowser)
+            {
+                returnedFromBrowser = false;
+                Loop.Invoke(() =>
+                {
+                    App.SendResume();
+                    shownPage.SendDisappearing();
+                    shownPage.SendAppearing();
+                }).Wait();
+                Loop.WaitUntilSettled(() => !dialogs.IsEmpty);
+            }
+        }
+
+        private volatile bool returnedFromBrowser;
 
         private void Run(string line)
         {
@@ -298,7 +321,8 @@ namespace ConsoleHost
                     break;
                 case Button button:
                     name = string.IsNullOrEmpty(button.Text) ? NameOf(button) : button.Text;
-                    lines.Add("[" + name + "]" + (button.IsEnabled ? "" : " (disabled)"));
+                    lines.Add("[" + name + "]" + (button.IsEnabled ? "" : " (disabled)") + (name == NameOf(button) ? "" : " " + NameOf(button)));
+                    elements.Add((button, NameOf(button) ?? "", -1));
                     break;
                 case Entry entry:
                     name = string.IsNullOrEmpty(entry.Placeholder) ? NameOf(entry) : entry.Placeholder;

@@ -39,7 +39,14 @@ namespace DrabeFen.Pages
             Label_Avatar.Text = AppResources.Avatar;
             // The sign-up handler also rejects names over 20 characters, counted after trimming.
             Entry_Username.MaxLength = 20;
+
+            // The XAML binding to TapCommand resolves against this page.
+            BindingContext = this;
         }
+
+        public System.Windows.Input.ICommand TapCommand => new Command<string>(async (url) => {
+            await Launcher.OpenAsync(url);
+        });
 
         async void Button_SignUp_Pressed(System.Object sender, System.EventArgs e)
         {

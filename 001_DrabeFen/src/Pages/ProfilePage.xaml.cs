@@ -628,7 +628,16 @@ namespace DrabeFen.Pages
             }
         }
 
-        private void UpdateAppleIdConnectionButtons() { }
+        /// <summary>
+        /// Chooses between the connected and not-connected Apple ID rows. When an Apple ID is
+        /// linked, the unlink button appears only if a password or Facebook remains for signing in.
+        /// </summary>
+        private void UpdateAppleIdConnectionButtons()
+        {
+            StackLayout_AppleIdConnected.IsVisible = HasApple;
+            StackLayout_AppleIdNotConnected.IsVisible = !HasApple;
+            Button_DisconnectAppleId.IsVisible = HasApple && (HasPassword || HasFacebook);
+        }
 
         /// <summary>
         /// Asks whether to use the Facebook profile picture, signs in with Facebook asking for the
