@@ -134,7 +134,7 @@ namespace ConsoleHost
             if (dialogs.TryDequeue(out Dialog dialog))
                 Loop.Invoke(() => dialog.Answer(line)).Wait();
             else
-                Loop.Invoke(() => Run(line.Trim())).Wait();
+                Loop.Invoke(() => Run(line.TrimStart())).Wait();
             return Screen();
         }
 
@@ -177,7 +177,8 @@ namespace ConsoleHost
                     int equals = query.IndexOf('=');
                     if (equals < 0)
                         throw new ArgumentException("type <entry> = <text>");
-                    ((Entry)Find(query.Substring(0, equals), e => e is Entry)).Text = query.Substring(equals + 1).Trim();
+                    string text = query.Substring(equals + 1);
+                    ((Entry)Find(query.Substring(0, equals), e => e is Entry)).Text = text.StartsWith(" ") ? text.Substring(1) : text;
                     break;
                 case "toggle":
                     var checkBox = (CheckBox)Find(query, e => e is CheckBox);
@@ -291,6 +292,7 @@ namespace ConsoleHost
             foreach (Page popup in PopupNavigation.Instance.PopupStack)
             {
                 lines.Add("-- popup --");
+                elements.Clear();
                 Walk(popup, lines, ref rowsAppeared);
             }
             if (dialogs.TryPeek(out Dialog dialog))
@@ -322,7 +324,6 @@ namespace ConsoleHost
                 case Button button:
                     name = string.IsNullOrEmpty(button.Text) ? NameOf(button) : button.Text;
                     lines.Add("[" + name + "]" + (button.IsEnabled ? "" : " (disabled)") + (name == NameOf(button) ? "" : " " + NameOf(button)));
-                    elements.Add((button, NameOf(button) ?? "", -1));
                     break;
                 case Entry entry:
                     name = string.IsNullOrEmpty(entry.Placeholder) ? NameOf(entry) : entry.Placeholder;
@@ -362,6 +363,8 @@ namespace ConsoleHost
             }
             if (name != null)
                 elements.Add((element, name, -1));
+            if (name != null && NameOf(element) is string field && field != name)
+                elements.Add((element, field, -1));
             if (element is Page || element is Layout)
                 foreach (Element child in ((IElementController)element).LogicalChildren)
                     Walk(child, lines, ref appeared);

@@ -74,7 +74,7 @@ namespace GameServer
                     return Results.Redirect("thesydara:" + Apple(name.Substring(6), P));
                 if (name == "get_party_standings.php" || name == "get_team_party_results.php")
                     return Results.Text(Json(name, P), "application/json");
-                return Results.Text(Reply(name, P, form) + "\n");
+                return Results.Text(Reply(name, P, form));
             }
         }
 
