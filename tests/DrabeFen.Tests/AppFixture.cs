@@ -57,7 +57,6 @@ namespace DrabeFen.Tests
             string screen = host.Screen();
             foreach (string line in lines)
                 screen = host.Execute(line);
-            System.IO.File.AppendAllText("/tmp/trace.txt", "\n>>> " + string.Join(" / ", lines) + "\n" + screen + "\n");
             return screen;
         }
 

@@ -53,8 +53,9 @@ namespace DrabeFen.Tests
             Login("quizfan", "quizfan-pass", "FQ24");
             app.Do("sleep");
             Assert.Contains("quizfan in Friday Quiz", app.Start().Screen());
-            app.Do("back", "OK");
             app.Do("sleep");
+            foreach (var team in app.Server.State.Parties.Single(p => p.Code == "FQ24").Teams)
+                team.Left = true;
             Assert.Contains("Welcome, quizfan", app.Start().Screen());
             Assert.Contains("== Welcome ==", app.Start("{\"SydaRaSession.Username\":\"quizfan\",\"SydaRaSession.SessionId\":\"expired\"}").Screen());
         }
