@@ -99,7 +99,7 @@ namespace GameServer
 
         /// <summary>
         /// Opens the accounts and parties of a seed file:
-        /// {"accounts":[{"username","password","email","credits","active"}],
+        /// {"accounts":[{"username","password","email","credits","active","subscriptionStart","subscriptionEnd"}],
         ///  "parties":[{"name","code","date","closed","maxTeams","current","questions":[{"answer"|"open","points"}],"teams":[{"name","score"}]}]}
         /// </summary>
         public void Seed(string json)
@@ -116,6 +116,9 @@ namespace GameServer
                     account.Email = Text(a, "email") ?? "";
                     account.Credits = Number(a, "credits", 0);
                     account.Active = !a.TryGetProperty("active", out JsonElement active) || active.GetBoolean();
+                    // The subscription's start and end, in Unix seconds.
+                    account.SubscriptionStart = a.TryGetProperty("subscriptionStart", out JsonElement start) ? start.GetInt64() : null;
+                    account.SubscriptionEnd = a.TryGetProperty("subscriptionEnd", out JsonElement end) ? end.GetInt64() : null;
                 }
             if (root.TryGetProperty("parties", out JsonElement parties))
                 foreach (JsonElement p in parties.EnumerateArray())

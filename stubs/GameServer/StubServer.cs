@@ -13,6 +13,7 @@ using System.Web;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace GameServer
@@ -51,6 +52,9 @@ namespace GameServer
             server.proxy = new Proxy(int.Parse(Option("--proxy-port", "8888")), new Uri(server.app.Urls.First()).Port);
             return server;
         }
+
+        /// <summary>Waits until the process is told to end (SIGTERM, as start.sh sends at its exit, or Ctrl+C).</summary>
+        public void WaitForShutdown() => app.WaitForShutdown();
 
         public void Stop()
         {
@@ -168,6 +172,14 @@ namespace GameServer
             return null;
         }
 
+        /// <summary>With the answer yes, sets the avatar to the Facebook user's picture, a blank placeholder (stubs/facebook-picture.png).</summary>
+        private static bool UseFacebookPicture(Account account, string answer)
+        {
+            if (answer == "yes")
+                (account.Avatar, account.AvatarType) = (File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "facebook-picture.png")), "image/png");
+            return answer == "yes";
+        }
+
         /// <summary>Reasons why the account may not be deleted now, or null.</summary>
         private string DeletionBlock(Account account)
         {
@@ -191,7 +203,7 @@ namespace GameServer
                         return "session=no;party=no";
                     Team team = FindTeam(P("partyteamcode"), session);
                     Party teamParty = State.Parties.FirstOrDefault(p => team != null && p.Teams.Contains(team));
-                    bool inParty = teamParty != null && !team.Left && !teamParty.Closed && teamParty.Code == P("partycode");
+                    bool inParty = teamParty != null && !team.Left && !teamParty.Closed && teamParty.Code.Equals(P("partycode") ?? "", StringComparison.OrdinalIgnoreCase);
                     return "session=ok;party=" + (inParty ? "ok" : "no");
                 case "close_session.php":
                     State.Sessions.Remove(P("sessionid") ?? "");
@@ -241,6 +253,7 @@ namespace GameServer
                     account = State.Add(P("username").Trim());
                     account.FacebookId = P("facebookid");
                     account.Newsletter = P("subscribenewsletter") == "yes";
+                    UseFacebookPicture(account, P("useprofilepicture"));
                     account.Active = true;
                     return "sid=" + State.OpenSession(account);
                 case "signup_email.php":
@@ -352,7 +365,7 @@ namespace GameServer
                     if (State.Accounts.Any(a => a != account && a.FacebookId == P("facebookid")))
                         return "ERR=facebookIdAlreadyUsed";
                     account.FacebookId = P("facebookid");
-                    return "ok";
+                    return UseFacebookPicture(account, P("useprofilepicture")) ? "ok=" + AvatarUrl(account) : "ok";
                 case "remove_apple_connection.php":
                     if (account.PasswordHash == null && account.FacebookId == null)
                         return "ERR=noalternative";

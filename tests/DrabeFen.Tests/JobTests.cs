@@ -50,7 +50,7 @@ namespace DrabeFen.Tests
         [Fact]
         public void SessionSavedOnSleepIsLoadedAtTheNextStart()
         {
-            Login("quizfan", "quizfan-pass", "FQ24");
+            Login("quizfan", "quizfan-pass", "fq24");
             app.Do("sleep");
             Assert.Contains("quizfan in Friday Quiz", app.Start().Screen());
             app.Do("sleep");
@@ -88,6 +88,7 @@ namespace DrabeFen.Tests
             Environment.SetEnvironmentVariable("DRABEFEN_FACEBOOK_USER", "fb-42");
             app.Do("tap Button_FacebookSignUp", "type Entry_Username = facebooker", "toggle CheckBox_TermsAndConditions");
             Assert.Contains("Welcome, facebooker", app.Do("tap Sign up"));
+            Assert.NotNull(app.Server.State.Find("facebooker").Avatar);
             app.Start("{}");
             Assert.Contains("Welcome, facebooker", app.Do("tap Button_FacebookLogin"));
         }
@@ -108,8 +109,7 @@ namespace DrabeFen.Tests
             SignUp("answerer", "answerer@mail.example");
             app.Do("OK", "tap Remote", "FQ24", "tap RedAnswer", "back", "OK");
             string standings = app.Do("tap Stats", "tap Friday Quiz");
-            Assert.Contains("answerer", standings);
-            Assert.Contains("10", standings.Split('\n').First(l => l.Contains("answerer")));
+            Assert.Equal("10", standings.Split('\n').Single(l => l.Contains("| answerer |")).Split('|').Last().Trim());
         }
 
         [Fact]
@@ -134,6 +134,7 @@ namespace DrabeFen.Tests
         {
             Login("quizfan", "quizfan-pass", "FQ24");
             Assert.Contains("Welcome, quizfan", app.Do("back", "OK"));
+            Assert.True(app.Server.State.Parties.Single(p => p.Code == "FQ24").Teams.Single(t => t.Name == "quizfan").Left);
             Assert.Contains("== Welcome ==", app.Do("tap Log out", "OK"));
         }
 
@@ -154,7 +155,7 @@ namespace DrabeFen.Tests
             Environment.SetEnvironmentVariable("DRABEFEN_FACEBOOK_USER", "fb-linker");
             app.Server.AppleId = "apple-linker";
             Assert.Contains("Use your Facebook profile picture", app.Do("OK", "tap Profile", "tap Button_ConnectFacebookProfile"));
-            app.Do("No");
+            Assert.Contains("/mobile/avatars/", app.Do("Yes"));
             string screen = app.Do("tap Button_ConnectAppleId");
             Assert.Equal(("fb-linker", "apple-linker"), (app.Server.State.Find("linker").FacebookId, app.Server.State.Find("linker").AppleId));
             Assert.Contains("Button_DisconnectAppleId", screen);
@@ -165,6 +166,9 @@ namespace DrabeFen.Tests
         [Fact]
         public void ProfileChangesUsernameNewsletterAndEmail()
         {
+            Login("subscriber", "subscriber-pass");
+            Assert.Contains("Subscribed until 01/01/2030", app.Do("tap Profile"));
+            app.Start("{}");
             SignUp("renamer", "renamer@mail.example");
             Assert.Contains("Profile of renamed", app.Do("OK", "tap Profile", "tap Button_ChangeUsername", "renamed"));
             Assert.Contains("Button_UnsubscribeNewsletter", app.Do("tap Button_SubscribeNewsletter"));
@@ -198,17 +202,11 @@ namespace DrabeFen.Tests
         {
             string parties = string.Join(",", Enumerable.Range(1, 25).Select(i => $"{{\"name\":\"Past {i}\",\"code\":\"P{i:D3}\",\"closed\":true,\"date\":\"2026-11-{i:D2}T20:00:00\",\"teams\":[{{\"name\":\"veteran\",\"score\":{i}}},{{\"name\":\"Rivals\",\"score\":12}}]}}"));
             app.Server.State.Seed("{\"parties\":[" + parties + "]}");
-            string stats = app.Do().Length > 0 ? LoginAndShowStats() : null;
-            Assert.Contains("#25:", stats);
+            Login("veteran", "veteran-pass");
+            Assert.Contains("#25:", app.Do("tap Stats"));
             string standings = app.Do("tap Past 3 |");
             Assert.Contains("Rivals", standings);
             Assert.Contains("veteran", standings);
-        }
-
-        private string LoginAndShowStats()
-        {
-            Login("veteran", "veteran-pass");
-            return app.Do("tap Stats");
         }
     }
 }

@@ -38,8 +38,16 @@ namespace DrabeFen.Tests
         public void TermsLinkOpensTheTermsAddress()
         {
             var output = new System.IO.StringWriter();
+            var console = Console.Out;
             Console.SetOut(output);
-            app.Do("tap Button_EmailSignup", "tap terms and conditions");
+            try
+            {
+                app.Do("tap Button_EmailSignup", "tap terms and conditions");
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
             Assert.Contains("Launcher opens https://www.triviahost.example/terms.php", output.ToString());
         }
 
@@ -83,8 +91,14 @@ namespace DrabeFen.Tests
             Assert.Contains("This QR code is not a party link.", app.Do("tap ImageButton_QRCode"));
             Environment.SetEnvironmentVariable("DRABEFEN_CAMERA", "denied");
             Environment.SetEnvironmentVariable("DRABEFEN_CAMERA_PICTURE", AppFixture.QrPicture("https://triviahost.example/p/index.php?code=QR55"));
-            Assert.Contains("Welcome, quizfan", app.Do("OK", "tap ImageButton_QRCode"));
-            Environment.SetEnvironmentVariable("DRABEFEN_CAMERA", null);
+            try
+            {
+                Assert.Contains("Welcome, quizfan", app.Do("OK", "tap ImageButton_QRCode"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("DRABEFEN_CAMERA", null);
+            }
         }
 
         [Fact]
