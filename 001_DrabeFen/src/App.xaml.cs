@@ -104,12 +104,12 @@ namespace DrabeFen {
                     if (partySession != null) {
                         parametersString += "&partyname=" + 
                                 System.Web.HttpUtility.UrlEncode(partySession.PartyName) + 
-                                "&partycode=" + partySession.PartyCode +
+                                "&partycode=" + System.Web.HttpUtility.UrlEncode(partySession.PartyCode) +
                                 "&partyteamcode=" + partySession.PartyTeamCode;
                     }
 
-                    HttpClient httpClient = new HttpClient();
-                    HttpResponseMessage queryAccountResponse = await httpClient.GetAsync(SERVER_URL + REMOTE_SERVICES_PATH + "check_session.php?" + parametersString);
+                    using HttpClient httpClient = new HttpClient();
+                    using HttpResponseMessage queryAccountResponse = await httpClient.GetAsync(SERVER_URL + REMOTE_SERVICES_PATH + "check_session.php?" + parametersString);
                     string result = await queryAccountResponse.Content.ReadAsStringAsync();
                     // Removes newlines so that a reply such as "session=ok;party=ok\n" gives "ok"
                     // and not "ok\n" for the last value.

@@ -71,7 +71,7 @@ namespace DrabeFen
             form.Add(new StringContent(SydaRaUtils.getTimeAPIKey()), "key");
             try
             {
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
                 HttpResponseMessage response = await httpClient.PostAsync("https://api.triviahost.example/mobile/time.php", form);
 
                 var resultResponse = await response.Content.ReadAsStringAsync();
@@ -90,7 +90,7 @@ namespace DrabeFen
                 return;
             }
 
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
 
             // pass holds the URL-encoded username, not the password, and becomes the user
             // parameter.
@@ -103,13 +103,14 @@ namespace DrabeFen
 
             string partyCode = Entry_PartyCode.Text;
 
-            // The query string is built by hand, and only the username is URL-encoded.
+            // The query string is built by hand, and only the username and the party code are
+            // URL-encoded.
             string content = "user="+ pass + "&pass=" + hash + "&time=" + time;
 
             // Only a code of exactly four characters is appended as the code parameter.
             if (Entry_PartyCode.Text != null && Entry_PartyCode.Text.Length == 4)
             {
-                content += "&code=" + partyCode;
+                content += "&code=" + HttpUtility.UrlEncode(partyCode);
             }
 
             try
@@ -149,9 +150,8 @@ namespace DrabeFen
                                 case "password":
                                     errorMessage = Resx.AppResources.Err_PasswordWrong;
                                     break;
-                                // Party errors clear breakFlag: no alert is shown and parsing goes
-                                // on, so the user can still be signed in without joining the
-                                // party.
+                                // Party errors clear breakFlag: the alert is shown and parsing goes
+                                // on, so the user is still signed in without joining the party.
                                 case "code":
                                     errorMessage = Resx.AppResources.Err_PartyLoginCodeInvalid;
                                     breakFlag = false;
@@ -185,6 +185,7 @@ namespace DrabeFen
                                 return;
                             }
 
+                            await DisplayAlert(Resx.AppResources.Error, errorMessage, Resx.AppResources.Ok);
                             break;
                         case "sid":
                             sessionID = partArray[1];
@@ -270,7 +271,7 @@ namespace DrabeFen
             
             try
             {
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 HttpResponseMessage response = await client.GetAsync("https://api.triviahost.example/mobile/send_password_recovery_request.php?" + content);
                 var resultResponse = await response.Content.ReadAsStringAsync();
                 String responseString = resultResponse;
@@ -366,7 +367,7 @@ namespace DrabeFen
 
             try
             {
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 HttpResponseMessage response = await client.GetAsync("https://api.triviahost.example/mobile/send_password_recovery_code.php?" + content);
                 var resultResponse = await response.Content.ReadAsStringAsync();
                 String responseString = resultResponse;

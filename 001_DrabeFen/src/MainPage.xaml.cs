@@ -39,7 +39,7 @@ namespace DrabeFen
             // Check for new version
             try
             {
-                var http = new System.Net.Http.HttpClient();
+                using var http = new System.Net.Http.HttpClient();
                 var response = await http.GetAsync("https://www.triviahost.example/mobile/get_app_version.php?device=" + (Device.RuntimePlatform == "iOS" ? "ios" : "android"));
                 var responseString = await response.Content.ReadAsStringAsync();
 
@@ -100,7 +100,7 @@ namespace DrabeFen
             App.ResetPendingPageType();
             if (type != null)
             {
-                await Navigation.PushAsync(new MainPage());
+                await Navigation.PopToRootAsync();
                 await Navigation.PushAsync(Activator.CreateInstance(type) as ContentPage);
                 App.ResetPendingPageType();
             }
@@ -146,7 +146,7 @@ namespace DrabeFen
             {
                 try
                 {
-                    var http = new System.Net.Http.HttpClient();
+                    using var http = new System.Net.Http.HttpClient();
                     var response = await http.GetAsync("https://www.triviahost.example/mobile/login_facebook.php?facebookid=" + CrossFacebookClient.Current.ActiveUserId);
                     var responseString = await response.Content.ReadAsStringAsync();
 
@@ -242,8 +242,8 @@ namespace DrabeFen
 
         private async Task RemoteLogin(string code)
         {
-            var http = new System.Net.Http.HttpClient();
-            var urlParams = "sessionid=" + SydaRaSession.GetInstance().SessionId + "&logincode=" + code;
+            using var http = new System.Net.Http.HttpClient();
+            var urlParams = "sessionid=" + SydaRaSession.GetInstance().SessionId + "&logincode=" + System.Web.HttpUtility.UrlEncode(code);
             try
             {
                 var response = await http.GetAsync("https://www.triviahost.example/mobile/party_login.php?" + urlParams);

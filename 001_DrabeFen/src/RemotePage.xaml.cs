@@ -63,6 +63,21 @@ namespace DrabeFen {
         }
 
         /// <summary>
+        /// The page listens to PageAppearing only while it is shown, so a closed page is not kept
+        /// alive by the application; it listens again before the event of its next appearance.
+        /// </summary>
+        protected override void OnAppearing() {
+            base.OnAppearing();
+            Application.Current.PageAppearing -= OnPageAppearing;
+            Application.Current.PageAppearing += OnPageAppearing;
+        }
+
+        protected override void OnDisappearing() {
+            base.OnDisappearing();
+            Application.Current.PageAppearing -= OnPageAppearing;
+        }
+
+        /// <summary>
         /// Called when the android hardware back button is pressed.
         /// </summary>
         /// <returns></returns>
@@ -73,7 +88,7 @@ namespace DrabeFen {
                 bool answer = await DisplayAlert(AppResources.Confirm, AppResources.ConfirmLogout, AppResources.Ok, AppResources.Cancel);
                 if (!answer) { return; }
 
-                HttpClient httpClient = new HttpClient(); //The client to handle the party logout.
+                using HttpClient httpClient = new HttpClient(); //The client to handle the party logout.
                 //--
                 string mSessionId = SydaRaSession.GetInstance().SessionId;
                 string mSessionTeamCode = SydaRaSession.GetInstance().PartySession.PartyTeamCode;
@@ -209,39 +224,46 @@ namespace DrabeFen {
                 // The request runs in a posted lambda, so Answer returns before the server replies
                 // and callers cannot await the result.
                 Device.BeginInvokeOnMainThread(async () => {
-                    var data = await client.GetAsync("https://www.app-backend.example/mobile/answer.php?" + getParams); //Asking the answer from the server.
-                    var response = await data.Content.ReadAsStringAsync();
-                    response = response.Replace("\n", ""); //Removing new lines
-                    var split = response.Split(';'); //Getting all possible answers
-                    // A reply with fewer than four fields is ignored, and only the local
-                    // two-second timer then unlocks the buttons.
-                    if (split.Length >= 4) { //It's a valid answer
-                        SydaRaSession.GetInstance().PartySession.PartyTeamCode = split[0]; //Always update the session id, even if the answer is wrong. Otherwise, the person will have a Pending key that will never change.
-                        //--
-                        int countdown = int.Parse(split[1]); //How much time to wait until unlocking.
-                        int answerStatus = int.Parse(split[2]);
-                        int points = int.Parse(split[3]);
-                        globalLock = true; //Set the global lock
-                        LockButtons(); //Lock the buttons to show feedback to the user.
-                        SetUnlockTimeout(true, countdown); //Unset the global/local lock after the countdown.
-                        // Only status 1 and status 2 lead to a dialog; any other status just
-                        // applies the lock.
-                        if (answerStatus == 1) { // (open answer required) 
-                            // DisplayPromptAsync returns null when the player cancels, and that is
-                            // sent as an empty answer.
-                            string answer = await DisplayPromptAsync(AppResources.WriteOpenAnswerTitle, String.Format(AppResources.WriteOpenAnswer, points), "OK", "Cancel", null, -1, Keyboard.Plain, "");
-                            var formContent = new MultipartFormDataContent {
-                                { new StringContent(answer == null ? "" : answer), "answer"},
-                                { new StringContent(SydaRaSession.GetInstance().SessionId), "teamsessionid"},
-                                { new StringContent(SydaRaSession.GetInstance().PartySession.PartyTeamCode), "partyteamcode"}
-                            };
-                            // The open answer is posted as multipart form data with the updated
-                            // team code, and the reply is only written to the console.
-                            data = await client.PostAsync("https://www.app-backend.example/mobile/openAnswerFromRemote.php?", formContent);
-                            Console.WriteLine("Open answer remote answered: " + await data.Content.ReadAsStringAsync());
-                        } else if (answerStatus == 2) { // (another team has reserved the open answer)
-                            await DisplayAlert(AppResources.OpenAnswerAnotherTeamHasReservedTitle, AppResources.OpenAnswerAnotherTeamHasReserved, AppResources.Ok);
+                    try {
+                        var data = await client.GetAsync("https://www.app-backend.example/mobile/answer.php?" + getParams); //Asking the answer from the server.
+                        var response = await data.Content.ReadAsStringAsync();
+                        response = response.Replace("\n", ""); //Removing new lines
+                        var split = response.Split(';'); //Getting all possible answers
+                        // A reply with fewer than four fields is ignored, and so are a failed
+                        // request and fields that are not numbers (logged below); only the local
+                        // two-second timer then unlocks the buttons.
+                        if (split.Length >= 4) { //It's a valid answer
+                            SydaRaSession.GetInstance().PartySession.PartyTeamCode = split[0]; //Always update the session id, even if the answer is wrong. Otherwise, the person will have a Pending key that will never change.
+                            //--
+                            int countdown = int.Parse(split[1]); //How much time to wait until unlocking.
+                            int answerStatus = int.Parse(split[2]);
+                            int points = int.Parse(split[3]);
+                            globalLock = true; //Set the global lock
+                            LockButtons(); //Lock the buttons to show feedback to the user.
+                            SetUnlockTimeout(true, countdown); //Unset the global/local lock after the countdown.
+                            // Only status 1 and status 2 lead to a dialog; any other status just
+                            // applies the lock.
+                            if (answerStatus == 1) { // (open answer required) 
+                                // DisplayPromptAsync returns null when the player cancels, and that is
+                                // sent as an empty answer.
+                                string answer = await DisplayPromptAsync(AppResources.WriteOpenAnswerTitle, String.Format(AppResources.WriteOpenAnswer, points), "OK", "Cancel", null, -1, Keyboard.Plain, "");
+                                var formContent = new MultipartFormDataContent {
+                                    { new StringContent(answer == null ? "" : answer), "answer"},
+                                    { new StringContent(SydaRaSession.GetInstance().SessionId), "teamsessionid"},
+                                    { new StringContent(SydaRaSession.GetInstance().PartySession.PartyTeamCode), "partyteamcode"}
+                                };
+                                // The open answer is posted as multipart form data with the updated
+                                // team code, and the reply is only written to the console.
+                                data = await client.PostAsync("https://www.app-backend.example/mobile/openAnswerFromRemote.php?", formContent);
+                                Console.WriteLine("Open answer remote answered: " + await data.Content.ReadAsStringAsync());
+                            } else if (answerStatus == 2) { // (another team has reserved the open answer)
+                                await DisplayAlert(AppResources.OpenAnswerAnotherTeamHasReservedTitle, AppResources.OpenAnswerAnotherTeamHasReserved, AppResources.Ok);
+                            }
                         }
+                    } catch (Exception ex) {
+                        SydaRaUtils.PrintStackTrace(ex);
+                    } finally {
+                        client.Dispose();
                     }
                 });
             }

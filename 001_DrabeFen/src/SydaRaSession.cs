@@ -60,7 +60,7 @@ namespace DrabeFen
 			// below are left unchanged.
 			if (SessionId != null)
 			{
-				System.Net.Http.HttpClient client = new System.Net.Http.HttpClient();
+				using System.Net.Http.HttpClient client = new System.Net.Http.HttpClient();
 				await client.GetAsync("https://www.app-backend.example/mobile/close_session.php?sessionid=" + SessionId);
 			}
 

@@ -2,7 +2,8 @@
 // Xamarin.Forms platform services, creates the real App, sends it start and sleep, shows the
 // current page (and the popup on top) as text, runs the user's commands on it, answers the app's
 // alerts, action sheets and prompts, plays the device's gallery, and routes the `thesydara:`
-// link that the browser ends on to the Apple sign-in service.
+// link that the browser ends on to the Apple sign-in service. An exception that the app lets
+// escape, which would end it on a phone, is printed and the screen says that the app has stopped.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -297,6 +298,8 @@ namespace ConsoleHost
             }
             if (dialogs.TryPeek(out Dialog dialog))
                 lines.Add("** " + dialog.Text);
+            if (Loop.Crash != null)
+                lines.Add("!! The app has stopped: " + Loop.Crash.Message);
             appeared = rowsAppeared;
             return string.Join(Environment.NewLine, lines);
         }

@@ -23,6 +23,8 @@ namespace ConsoleHost
         private int requests;
         private long lastWork = Environment.TickCount64;
         public Thread Thread { get; }
+        /// <summary>The first exception that the app let escape; on a phone, it ends the app.</summary>
+        public Exception Crash { get; private set; }
 
         public MainLoop()
         {
@@ -33,7 +35,7 @@ namespace ConsoleHost
                 foreach (Action work in queue.GetConsumingEnumerable())
                 {
                     try { work(); }
-                    catch (Exception e) { Console.Error.WriteLine("Unhandled: " + e); }
+                    catch (Exception e) { Console.Error.WriteLine("Unhandled: " + e); Crash ??= e; }
                     AfterWork?.Invoke();
                     lastWork = Environment.TickCount64;
                 }

@@ -24,6 +24,8 @@ namespace GameServer
         public string AppVersion = "1.0.0";
         public string AppleId = Environment.GetEnvironmentVariable("DRABEFEN_APPLE_ID");
         public string TimeApiKey = Environment.GetEnvironmentVariable("DRABEFEN_TIME_API_KEY") ?? "";
+        /// <summary>While true, the network is down: each request is cut off unanswered.</summary>
+        public bool Offline;
         public int ProxyPort => proxy.Port;
         public string CertificatePath { get; private set; }
 
@@ -64,6 +66,11 @@ namespace GameServer
 
         private IResult Handle(HttpContext context, string name)
         {
+            if (Offline)
+            {
+                context.Abort();
+                return Results.Empty;
+            }
             HttpRequest request = context.Request;
             IFormCollection form = request.HasFormContentType ? request.ReadFormAsync().Result : null;
             string P(string key) => request.Query.ContainsKey(key) ? request.Query[key].ToString() : form != null && form.ContainsKey(key) ? form[key].ToString() : null;

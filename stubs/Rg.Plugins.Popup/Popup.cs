@@ -30,10 +30,12 @@ namespace Rg.Plugins.Popup.Services
             return Task.CompletedTask;
         }
 
+        /// <summary>Closes the top popup; with no popup open, this is an error.</summary>
         public Task PopAsync(bool animate = true)
         {
-            if (stack.Count > 0)
-                Remove(stack[stack.Count - 1]);
+            if (stack.Count == 0)
+                throw new System.IndexOutOfRangeException("There is no popup to close.");
+            Remove(stack[stack.Count - 1]);
             return Task.CompletedTask;
         }
 

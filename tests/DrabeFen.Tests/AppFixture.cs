@@ -39,6 +39,7 @@ namespace DrabeFen.Tests
         public AppHost Start(string preferences = null)
         {
             host?.Stop();
+            Server.Offline = false;
             string file = Path.Combine(Folder, "preferences.json");
             Environment.SetEnvironmentVariable("DRABEFEN_PREFERENCES", file);
             if (preferences != null)

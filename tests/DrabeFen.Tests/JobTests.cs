@@ -2,6 +2,8 @@
 // the stub game server.
 using System;
 using System.Linq;
+using ConsoleHost;
+using DrabeFen.Pages;
 using Xunit;
 
 namespace DrabeFen.Tests
@@ -10,6 +12,7 @@ namespace DrabeFen.Tests
     public class JobTests
     {
         private readonly AppFixture app;
+        private readonly AppHost host;
 
         public JobTests(AppFixture app)
         {
@@ -17,7 +20,7 @@ namespace DrabeFen.Tests
             Environment.SetEnvironmentVariable("DRABEFEN_FACEBOOK_USER", null);
             Environment.SetEnvironmentVariable("DRABEFEN_CAMERA", null);
             app.Server.AppleId = null;
-            app.Start("{}");
+            host = app.Start("{}");
         }
 
         private string Login(string user, string password, string code = null)
@@ -87,7 +90,10 @@ namespace DrabeFen.Tests
         {
             Environment.SetEnvironmentVariable("DRABEFEN_FACEBOOK_USER", "fb-42");
             app.Do("tap Button_FacebookSignUp", "type Entry_Username = facebooker", "toggle CheckBox_TermsAndConditions");
-            Assert.Contains("Welcome, facebooker", app.Do("tap Sign up"));
+            app.Server.Offline = true;
+            Assert.Contains("Unable to connect to the server.", app.Do("tap Sign up"));
+            app.Server.Offline = false;
+            Assert.Contains("Welcome, facebooker", app.Do("OK", "tap Sign up"));
             Assert.NotNull(app.Server.State.Find("facebooker").Avatar);
             app.Start("{}");
             Assert.Contains("Welcome, facebooker", app.Do("tap Button_FacebookLogin"));
@@ -107,7 +113,11 @@ namespace DrabeFen.Tests
         public void RemoteAnswerIsCountedInThePartyStandings()
         {
             SignUp("answerer", "answerer@mail.example");
-            app.Do("OK", "tap Remote", "FQ24", "tap RedAnswer", "back", "OK");
+            app.Do("OK", "tap Remote", "FQ24", "tap RedAnswer");
+            app.Server.Offline = true;
+            Assert.DoesNotContain("has stopped", app.Do("tap RedAnswer"));
+            app.Server.Offline = false;
+            app.Do("back", "OK");
             string standings = app.Do("tap Stats", "tap Friday Quiz");
             Assert.Equal("10", standings.Split('\n').Single(l => l.Contains("| answerer |")).Split('|').Last().Trim());
         }
@@ -127,6 +137,15 @@ namespace DrabeFen.Tests
             Login("quizfan", "quizfan-pass");
             Environment.SetEnvironmentVariable("DRABEFEN_CAMERA_PICTURE", AppFixture.QrPicture("https://triviahost.example/p/index.php?code=QR55"));
             Assert.Contains("quizfan in QR Night", app.Do("tap ImageButton_QRCode"));
+            app.Do("back", "OK");
+            Environment.SetEnvironmentVariable("DRABEFEN_CAMERA_PICTURE", null);
+            app.Do("tap ImageButton_QRCode");
+            var scanner = (QRCodePage)host.App.MainPage.Navigation.NavigationStack.Last();
+            var result = new ZXing.Result("https://triviahost.example/p/index.php?code=QR55", null, null, ZXing.BarcodeFormat.QR_CODE);
+            scanner.Handle_OnScanResult(result);
+            scanner.Handle_OnScanResult(result);
+            Assert.Contains("quizfan in QR Night", app.Do());
+            Assert.Single(host.App.MainPage.Navigation.ModalStack);
         }
 
         [Fact]
@@ -161,6 +180,7 @@ namespace DrabeFen.Tests
             Assert.Contains("Button_DisconnectAppleId", screen);
             app.Do("tap Button_DisconnectFacebookProfile", "tap Button_DisconnectAppleId");
             Assert.Equal((null, null), (app.Server.State.Find("linker").FacebookId, app.Server.State.Find("linker").AppleId));
+            Assert.Contains("== Welcome, linker ==", app.Do("back", "back"));
         }
 
         [Fact]
@@ -186,6 +206,9 @@ namespace DrabeFen.Tests
             Assert.Equal(DrabeFen.SydaRaUtils.GetHash("first-pass").ToLower(), app.Server.State.Find("passwordless").PasswordHash);
             app.Do("tap Button_ChangePassword", "type Entry_OldPassword = first-pass", "type Entry_Password = second-pass", "type Entry_Password_Repeat = second-pass", "tap Button_Continue");
             Assert.Equal(DrabeFen.SydaRaUtils.GetHash("second-pass").ToLower(), app.Server.State.Find("passwordless").PasswordHash);
+            string screen = app.Do("tap Button_ChangePassword", "type Entry_OldPassword = second-pass", "type Entry_Password = second-pass", "type Entry_Password_Repeat = second-pass", "tap Button_Continue");
+            Assert.DoesNotContain("has stopped", screen);
+            Assert.DoesNotContain("-- popup --", screen);
         }
 
         [Fact]
@@ -193,6 +216,9 @@ namespace DrabeFen.Tests
         {
             SignUp("leaver", "leaver@mail.example");
             Assert.Contains("A new activation code has been sent", app.Do("OK", "tap Profile", "tap Button_ActivateAccount"));
+            app.Server.Offline = true;
+            Assert.Contains("The activation code could not be sent.", app.Do("OK", "tap Button_ActivateAccount"));
+            app.Server.Offline = false;
             Assert.Contains("Your account has been deleted.", app.Do("OK", "tap Button_DeleteAccount", "type Entry_Password = leaver-pass", "tap Button_Continue"));
             Assert.Null(app.Server.State.Find("leaver"));
         }
@@ -207,6 +233,15 @@ namespace DrabeFen.Tests
             string standings = app.Do("tap Past 3 |");
             Assert.Contains("Rivals", standings);
             Assert.Contains("veteran", standings);
+            WeakReference standingsPage = TopPage();
+            app.Do("back");
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            Assert.False(standingsPage.IsAlive);
+            Assert.Contains("Rivals", app.Do("tap Past 3 |"));
         }
+
+        private WeakReference TopPage() => new WeakReference(host.App.MainPage.Navigation.NavigationStack.Last());
     }
 }

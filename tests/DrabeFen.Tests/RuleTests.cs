@@ -56,7 +56,8 @@ namespace DrabeFen.Tests
         {
             Assert.Contains("This username does not exist.", app.Do("tap Button_EmailLogin", "type Entry_Username = nobody", "type Entry_Password = whatever-pass", "tap Log in"));
             Assert.Contains("The password is wrong.", app.Do("OK", "type Entry_Username = quizfan", "tap Log in"));
-            app.Do("OK", "type Entry_Password = quizfan-pass", "tap Log in");
+            Assert.Contains("No party has this code.", app.Do("OK", "type Entry_Password = quizfan-pass", "type Entry_PartyCode = ZZ99", "tap Log in"));
+            Assert.Contains("Welcome, quizfan", app.Do("OK"));
             Assert.Contains("No party has this code.", app.Do("tap Remote", "ZZ99"));
             Assert.Contains("This party is closed.", app.Do("OK", "tap Remote", "CL00"));
             Assert.Contains("The party code must have 4 characters.", app.Do("OK", "tap Remote", "ABC"));

@@ -107,12 +107,12 @@ namespace DrabeFen.Pages
                 return;
             }
 
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             // Only the lowercased hash from GetHash goes into the form; the password text itself
             // is never added.
             string passwordHash = SydaRaUtils.GetHash(password).ToLower();
 
-            MultipartFormDataContent form = new MultipartFormDataContent();
+            using MultipartFormDataContent form = new MultipartFormDataContent();
             // The username is URL-encoded and the e-mail hex-encoded through StringToHex, so the
             // server receives them in these encodings rather than as plain text.
             form.Add(new StringContent(HttpUtility.UrlEncode(username)), "user");
@@ -143,6 +143,7 @@ namespace DrabeFen.Pages
                             fileContent.Headers.Add("Content-Type", "image/jpeg");
                             break;
                         default:
+                            fileContent.Dispose();
                             await DisplayAlert(AppResources.Error, AppResources.Err_AvatarFormat, AppResources.Ok);
                             return;
                     }

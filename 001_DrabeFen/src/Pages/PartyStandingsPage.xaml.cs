@@ -25,6 +25,23 @@ namespace DrabeFen.Pages
             Application.Current.PageAppearing += OnPageAppearing;
         }
 
+        /// <summary>
+        /// The page listens to PageAppearing only while it is shown, so a closed page is not kept
+        /// alive by the application; it listens again before the event of its next appearance.
+        /// </summary>
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            Application.Current.PageAppearing -= OnPageAppearing;
+            Application.Current.PageAppearing += OnPageAppearing;
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            Application.Current.PageAppearing -= OnPageAppearing;
+        }
+
         public async void OnPageAppearing(object sender, Page e)
         {
             if (e == this)

@@ -93,6 +93,23 @@ namespace DrabeFen.Pages
             Application.Current.PageAppearing += OnPageAppearing;
         }
 
+        /// <summary>
+        /// The page listens to PageAppearing only while it is shown, so a closed page is not kept
+        /// alive by the application; it listens again before the event of its next appearance.
+        /// </summary>
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            Application.Current.PageAppearing -= OnPageAppearing;
+            Application.Current.PageAppearing += OnPageAppearing;
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            Application.Current.PageAppearing -= OnPageAppearing;
+        }
+
         public void OnPageAppearing(object sender, Page e)
         {
             // Appearances of other pages are ignored.
@@ -364,6 +381,7 @@ namespace DrabeFen.Pages
                     imageContent.Headers.Add("Content-Type", "image/jpeg");
                     break;
                 default:
+                    imageContent.Dispose();
                     await DisplayAlert(AppResources.Error, AppResources.Err_AvatarFormat, AppResources.Ok);
                     return;
             }
@@ -1214,15 +1232,13 @@ namespace DrabeFen.Pages
 
 
         /// <summary>
-        /// Changes the password. The popup closes first, then the old password is sent as a timed
-        /// hash built the same way as in the email update, while the new one is sent as its
-        /// lower-cased GetHash alone. A reply of ok leaves the controls as they are, since the row
-        /// already shows a defined password.
+        /// Changes the password. The old password is sent as a timed hash built the same way as in
+        /// the email update, while the new one is sent as its lower-cased GetHash alone. The popup
+        /// stays open until the reply: ok closes it and leaves the controls as they are, since the
+        /// row already shows a defined password; a wrong old password keeps it open.
         /// </summary>
         private async void CompleteChangePassword(string oldPassword, string newPassword)
         {
-            await PopupNavigation.Instance.PopAsync();
-
             string time = SydaRaUtils.GetUnixTimestamp().ToString() ?? "";
             string oldpasshash = SydaRaUtils.GetHash(time + SydaRaUtils.GetHash(oldPassword).ToLower()).ToLower();
             string paramsStr =  "user=" + HttpUtility.UrlEncode(SydaRaSession.GetInstance().Username) +
@@ -1272,6 +1288,7 @@ namespace DrabeFen.Pages
                             return;
 
                         case "ok":
+                            await PopupNavigation.Instance.PopAsync();
                             break;
 
                         default:
@@ -1416,8 +1433,8 @@ namespace DrabeFen.Pages
         /// Asks the server to send the activation code again, in the device's UI language given as
         /// a lower-cased two-letter code such as en. Unlike the other handlers, the reply is
         /// compared whole, without splitting or removing newlines, so only an exact word matches.
-        /// request and session both show the session error; notfound and anything else show the
-        /// generic message.
+        /// request and session both show the session error; notfound, anything else and a failed
+        /// request show the generic message.
         /// </summary>
         private async void Button_ActivateAccount_Pressed(object sender, EventArgs e)
         {
@@ -1426,9 +1443,18 @@ namespace DrabeFen.Pages
                                 "&language=" + CultureInfo.CurrentUICulture.TwoLetterISOLanguageName.ToLower();
 
             // Contact server
-            var client = new HttpClient();
-            HttpResponseMessage response = await client.GetAsync("https://www.trivia-backend.example/mobile/resend_activation_code.php?" + urlParams);
-            string responseString = await response.Content.ReadAsStringAsync();
+            string responseString;
+            try
+            {
+                var client = new HttpClient();
+                HttpResponseMessage response = await client.GetAsync("https://www.trivia-backend.example/mobile/resend_activation_code.php?" + urlParams);
+                responseString = await response.Content.ReadAsStringAsync();
+            }
+            catch (Exception)
+            {
+                await DisplayAlert(AppResources.Error, AppResources.Err_ResendActivationGeneric, AppResources.Ok);
+                return;
+            }
             switch (responseString)
             {
                 case "request":

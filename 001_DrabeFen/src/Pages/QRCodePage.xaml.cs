@@ -57,9 +57,13 @@ namespace DrabeFen.Pages
 
         /// <summary>
         /// A null result, or one with null text, is reported as a cancel rather than a success.
+        /// Only the first result counts: scanning stops there, and later results are dropped.
         /// </summary>
         public void Handle_OnScanResult(Result result)
         {
+            if (!IsScanning)
+                return;
+            IsScanning = false;
             Device.BeginInvokeOnMainThread(async () =>
             {
                 // Because the pop is awaited before the callback, the caller's code runs after

@@ -28,6 +28,23 @@ namespace DrabeFen.Pages
             Xamarin.Forms.Application.Current.PageAppearing += OnPageAppearing;
         }
 
+        /// <summary>
+        /// The page listens to PageAppearing only while it is shown, so a closed page is not kept
+        /// alive by the application; it listens again before the event of its next appearance.
+        /// </summary>
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            Xamarin.Forms.Application.Current.PageAppearing -= OnPageAppearing;
+            Xamarin.Forms.Application.Current.PageAppearing += OnPageAppearing;
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            Xamarin.Forms.Application.Current.PageAppearing -= OnPageAppearing;
+        }
+
         public void OnPageAppearing(object sender, Page e)
         {
             if (e == this)
@@ -47,7 +64,7 @@ namespace DrabeFen.Pages
 
             try
             {
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
 
                 HttpResponseMessage response = await client.GetAsync("https://www.trivia-app.example/mobile/get_party_stats.php?" + url_params);
 

@@ -46,6 +46,23 @@ namespace DrabeFen.Pages
 			BindingContext = this;
 		}
 
+		/// <summary>
+		/// The page listens to PageAppearing only while it is shown, so a closed page is not kept
+		/// alive by the application; it listens again before the event of its next appearance.
+		/// </summary>
+		protected override void OnAppearing()
+		{
+			base.OnAppearing();
+			Application.Current.PageAppearing -= OnPageAppearing;
+			Application.Current.PageAppearing += OnPageAppearing;
+		}
+
+		protected override void OnDisappearing()
+		{
+			base.OnDisappearing();
+			Application.Current.PageAppearing -= OnPageAppearing;
+		}
+
 		public void OnPageAppearing(object sender, Page e)
 		{
 			if (e==this) {
@@ -95,11 +112,17 @@ namespace DrabeFen.Pages
 				return;
 			}
 
-			HttpClient httpClient = new HttpClient();
-			// The newsletter choice goes here as "1" or "0", but the Facebook sign-up request
-			// sends it as "yes" or "no".
-			HttpResponseMessage httpResponseMessage = await httpClient.GetAsync("https://www.trivia-app.example/mobile/check_username.php?username=" + HttpUtility.UrlEncode(username) + "&newsletter=" + (CheckBox_SubscribeNewsletter.IsChecked?"1":"0"));
-			String s = await httpResponseMessage.Content.ReadAsStringAsync();
+			String s;
+			try {
+				HttpClient httpClient = new HttpClient();
+				// The newsletter choice goes here as "1" or "0", but the Facebook sign-up request
+				// sends it as "yes" or "no".
+				HttpResponseMessage httpResponseMessage = await httpClient.GetAsync("https://www.trivia-app.example/mobile/check_username.php?username=" + HttpUtility.UrlEncode(username) + "&newsletter=" + (CheckBox_SubscribeNewsletter.IsChecked?"1":"0"));
+				s = await httpResponseMessage.Content.ReadAsStringAsync();
+			} catch (Exception) {
+				await DisplayAlert(AppResources.Error, AppResources.Err_UnableToConnect, AppResources.Ok);
+				return;
+			}
 			// Newlines are removed so that "ok\n" matches; any body other than "ok" or "no" is
 			// reported as a connection failure.
 			s = s.Replace("\n", "");

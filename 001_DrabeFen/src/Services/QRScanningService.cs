@@ -17,7 +17,7 @@ namespace DrabeFen.Services
 
             var result = await scanner.Scan(options);
 
-            return result.Text;
+            return result?.Text;
         }
     }
 }

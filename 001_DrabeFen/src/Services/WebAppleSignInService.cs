@@ -19,7 +19,7 @@ namespace DrabeFen.Services
 
         private string SessionId;
         private string Username;
-        private bool done;
+        private volatile bool done;
 
         private Exception CallbackException;
 
@@ -122,7 +122,7 @@ namespace DrabeFen.Services
                 // Open the link:
                 await Xamarin.Essentials.Browser.OpenAsync($"{RegistrationInitialAuthUrl}?" +
                         $"&lang={langCode}&" +
-                        $"user={username}&" +
+                        $"user={System.Web.HttpUtility.UrlEncode(username)}&" +
                         $"newsletter={newsletterCode}&" +
                         $"nonce={nonce}");
 
@@ -184,7 +184,7 @@ namespace DrabeFen.Services
                 string nonce = GenerateNonce();
 
                 // Open the link:
-                await Xamarin.Essentials.Browser.OpenAsync($"{AddAppleIdInitialAuthUrl}?user={username}&sid={sessionId}&nonce={nonce}");
+                await Xamarin.Essentials.Browser.OpenAsync($"{AddAppleIdInitialAuthUrl}?user={System.Web.HttpUtility.UrlEncode(username)}&sid={sessionId}&nonce={nonce}");
 
                 // Wait until the callback method has been called:
                 await IsCompleted();

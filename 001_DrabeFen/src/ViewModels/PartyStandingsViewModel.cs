@@ -43,7 +43,7 @@ namespace DrabeFen.ViewModels
 
             try {
                 IsBusy = true;
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
                 json = await httpClient.GetStringAsync("https://www.partyhost.example/mobile/get_party_standings.php?" + parameters);
                 PartyStandingsModel party = PartyStandingsModel.FromJson(json);
                 PartyName = party.PartyName;

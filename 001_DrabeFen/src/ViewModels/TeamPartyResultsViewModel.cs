@@ -28,7 +28,7 @@ namespace DrabeFen.ViewModels
 
             TeamPartyResults.LoadMoreAsync();
 
-            GetTeamPartyResultsCommand = new Command(async () => await GetTeamPartyResults());
+            GetTeamPartyResultsCommand = new Command(async () => await TeamPartyResults.LoadMoreAsync());
         }
 
         private async Task<TeamPartyResultModel[]> GetTeamPartyResults()
@@ -49,7 +49,7 @@ namespace DrabeFen.ViewModels
                 Console.WriteLine("IsBusy = true");
                 IsBusy = true;
 
-                var httpClient = new HttpClient();
+                using var httpClient = new HttpClient();
                 string uriString = $"https://www.gameserver.example/mobile/get_team_party_results.php?{queryParams}";
                 json = await httpClient.GetStringAsync(uriString);
 
