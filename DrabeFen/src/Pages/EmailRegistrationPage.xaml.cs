@@ -38,7 +38,7 @@ namespace DrabeFen.Pages
             // Set texts
             Label_Avatar.Text = AppResources.Avatar;
             // The sign-up handler also rejects names over 20 characters, counted after trimming.
-            Entry_Username.MaxLength = 20;
+            Entry_Username.MaxLength = App.MAX_USERNAME_LENGTH;
 
             // The XAML binding to TapCommand resolves against this page.
             BindingContext = this;
@@ -54,14 +54,14 @@ namespace DrabeFen.Pages
             // minimum instead of throwing. For example, "  ab  " trims to "ab", whose length of 2
             // is rejected.
             string username = Entry_Username.Text == null ? "" : Entry_Username.Text.Trim();
-            if (username.Length < 4)
+            if (username.Length < App.MIN_USERNAME_LENGTH)
             {
-                await DisplayAlert(AppResources.Error, String.Format(AppResources.Err_UsernameTooShort, 4), AppResources.Ok);
+                await DisplayAlert(AppResources.Error, String.Format(AppResources.Err_UsernameTooShort, App.MIN_USERNAME_LENGTH), AppResources.Ok);
                 return;
             }
-            else if (username.Length > 20)
+            else if (username.Length > App.MAX_USERNAME_LENGTH)
             {
-                await DisplayAlert(AppResources.Error, String.Format(AppResources.Err_UsernameTooLong, 20), AppResources.Ok);
+                await DisplayAlert(AppResources.Error, String.Format(AppResources.Err_UsernameTooLong, App.MAX_USERNAME_LENGTH), AppResources.Ok);
                 return;
             }
 
@@ -70,9 +70,9 @@ namespace DrabeFen.Pages
             string password = Entry_Password.Text == null ? "" : Entry_Password.Text.Trim();
             string passwordRepeat = Entry_RepeatPassword.Text == null ? "" : Entry_RepeatPassword.Text.Trim();
 
-            if (password.Length < 8)
+            if (password.Length < App.MIN_PASSWORD_LENGTH)
             {
-                await DisplayAlert(AppResources.Error, String.Format(AppResources.Err_PasswordTooShort, 8), AppResources.Ok);
+                await DisplayAlert(AppResources.Error, String.Format(AppResources.Err_PasswordTooShort, App.MIN_PASSWORD_LENGTH), AppResources.Ok);
                 return;
             }
             else if (Entry_Password.Text.Length != password.Length)
@@ -82,7 +82,7 @@ namespace DrabeFen.Pages
             }
             else if (!password.Equals(passwordRepeat))
             {
-                await DisplayAlert(AppResources.Error, String.Format(AppResources.Err_RetypedPasswordMismatch, 4), AppResources.Ok);
+                await DisplayAlert(AppResources.Error, AppResources.Err_RetypedPasswordMismatch, AppResources.Ok);
                 return;
             }
 

@@ -808,15 +808,15 @@ namespace DrabeFen.Pages
                 return;
             }
 
-            if (newUsername.Length < 4)
+            if (newUsername.Length < App.MIN_USERNAME_LENGTH)
             {
-                await DisplayAlert(AppResources.Error, string.Format(AppResources.Err_UsernameTooShort, 4), AppResources.Ok);
+                await DisplayAlert(AppResources.Error, string.Format(AppResources.Err_UsernameTooShort, App.MIN_USERNAME_LENGTH), AppResources.Ok);
                 return;
             }
 
-            if (newUsername.Length > 20)
+            if (newUsername.Length > App.MAX_USERNAME_LENGTH)
             {
-                await DisplayAlert(AppResources.Error, string.Format(AppResources.Err_UsernameTooLong, 20), AppResources.Ok);
+                await DisplayAlert(AppResources.Error, string.Format(AppResources.Err_UsernameTooLong, App.MAX_USERNAME_LENGTH), AppResources.Ok);
                 return;
             }
 

@@ -40,7 +40,7 @@ namespace DrabeFen.Pages
 			Application.Current.PageAppearing += OnPageAppearing;
 			// Same upper bound that Button_SignUp_Pressed checks, so typing alone cannot go past
 			// 20 characters.
-			Entry_Username.MaxLength = 20;
+			Entry_Username.MaxLength = App.MAX_USERNAME_LENGTH;
 
 			// The XAML binding to TapCommand resolves against this page.
 			BindingContext = this;
@@ -97,13 +97,13 @@ namespace DrabeFen.Pages
 			// ab " trims to "ab", length 2, and is rejected.
 			string username = Entry_Username.Text==null?"":Entry_Username.Text.Trim();
 
-			if (username.Length < 4) {
-				await DisplayAlert(AppResources.Error, string.Format(AppResources.Err_UsernameTooShort, 4), AppResources.Ok);
+			if (username.Length < App.MIN_USERNAME_LENGTH) {
+				await DisplayAlert(AppResources.Error, string.Format(AppResources.Err_UsernameTooShort, App.MIN_USERNAME_LENGTH), AppResources.Ok);
 				return;
 			}
 
-			if (username.Length > 20) {
-				await DisplayAlert(AppResources.Error, string.Format(AppResources.Err_UsernameTooLong, 20), AppResources.Ok);
+			if (username.Length > App.MAX_USERNAME_LENGTH) {
+				await DisplayAlert(AppResources.Error, string.Format(AppResources.Err_UsernameTooLong, App.MAX_USERNAME_LENGTH), AppResources.Ok);
 				return;
 			}
 

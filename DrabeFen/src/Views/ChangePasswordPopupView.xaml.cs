@@ -105,9 +105,9 @@ namespace DrabeFen.Views
 
             // The length is measured after trimming, so "  abc1234  " counts as 7 characters and
             // is rejected.
-            if (newPassword.Length < 8)
+            if (newPassword.Length < App.MIN_PASSWORD_LENGTH)
             {
-                await DisplayAlert(Resx.AppResources.Error, String.Format(Resx.AppResources.Err_PasswordTooShort, 8), Resx.AppResources.Ok);
+                await DisplayAlert(Resx.AppResources.Error, String.Format(Resx.AppResources.Err_PasswordTooShort, App.MIN_PASSWORD_LENGTH), Resx.AppResources.Ok);
                 return;
             }
 
@@ -123,7 +123,7 @@ namespace DrabeFen.Views
             // mismatch.
             if (!newPassword.Equals(retypedNewPassword))
             {
-                await DisplayAlert(Resx.AppResources.Error, String.Format(Resx.AppResources.Err_RetypedPasswordMismatch, 4), Resx.AppResources.Ok);
+                await DisplayAlert(Resx.AppResources.Error, Resx.AppResources.Err_RetypedPasswordMismatch, Resx.AppResources.Ok);
                 return;
             }
 

@@ -42,8 +42,8 @@ namespace DrabeFen.Views {
             // throwing.
             password = Entry_Password.Text == null ? "" : Entry_Password.Text.Trim();
 
-            if(password.Length < 8) {
-                await DisplayAlert(AppResources.Error, string.Format(AppResources.Err_PasswordTooShort, 8), AppResources.Ok);
+            if(password.Length < App.MIN_PASSWORD_LENGTH) {
+                await DisplayAlert(AppResources.Error, string.Format(AppResources.Err_PasswordTooShort, App.MIN_PASSWORD_LENGTH), AppResources.Ok);
                 return;
             }
 
@@ -58,7 +58,7 @@ namespace DrabeFen.Views {
             passwordRetyped = Entry_Password_Repeat.Text == null ? "" : Entry_Password_Repeat.Text.Trim();
 
             if(!password.Equals(passwordRetyped)) {
-                await DisplayAlert(AppResources.Error, string.Format(AppResources.Err_RetypedPasswordMismatch, 4), AppResources.Ok);
+                await DisplayAlert(AppResources.Error, AppResources.Err_RetypedPasswordMismatch, AppResources.Ok);
                 return;
             }
 
