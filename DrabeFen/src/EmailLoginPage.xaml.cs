@@ -74,8 +74,7 @@ namespace DrabeFen
                 using HttpClient httpClient = new HttpClient();
                 HttpResponseMessage response = await httpClient.PostAsync("https://api.triviahost.example/mobile/time.php", form);
 
-                var resultResponse = await response.Content.ReadAsStringAsync();
-                String responseString = resultResponse;
+                String responseString = await response.Content.ReadAsStringAsync();
                 responseString = responseString.Replace("\n", "");
 
                 // After newlines are stripped, the reply must be a bare integer. Any other text
@@ -116,8 +115,7 @@ namespace DrabeFen
             try
             {
                 HttpResponseMessage response = await client.GetAsync("https://api.triviahost.example/mobile/login_email_2.php?" + content);
-                var resultResponse = await response.Content.ReadAsStringAsync();
-                String responseString = resultResponse;
+                String responseString = await response.Content.ReadAsStringAsync();
                 responseString = responseString.Replace("\n", "");
 
                 // The reply is split into parts such as sid=S;sessionteamcode=T;partyname=P. Keys
@@ -273,8 +271,7 @@ namespace DrabeFen
             {
                 using HttpClient client = new HttpClient();
                 HttpResponseMessage response = await client.GetAsync("https://api.triviahost.example/mobile/send_password_recovery_request.php?" + content);
-                var resultResponse = await response.Content.ReadAsStringAsync();
-                String responseString = resultResponse;
+                String responseString = await response.Content.ReadAsStringAsync();
                 responseString = responseString.Replace("\n", "");
 
                 string[] parts = responseString.Split(';');
@@ -369,8 +366,7 @@ namespace DrabeFen
             {
                 using HttpClient client = new HttpClient();
                 HttpResponseMessage response = await client.GetAsync("https://api.triviahost.example/mobile/send_password_recovery_code.php?" + content);
-                var resultResponse = await response.Content.ReadAsStringAsync();
-                String responseString = resultResponse;
+                String responseString = await response.Content.ReadAsStringAsync();
                 responseString = responseString.Replace("\n", "");
 
                 string[] parts = responseString.Split(';');

@@ -44,10 +44,9 @@ namespace DrabeFen
                 var responseString = await response.Content.ReadAsStringAsync();
 
                 responseString = responseString.Replace("\n", "");
-                var versionRemote = new AssemblyName();
-                versionRemote.Version = Version.Parse(responseString);
+                var versionRemote = Version.Parse(responseString);
                 var versionLocal = Assembly.GetExecutingAssembly().GetName().Version;
-                if (versionLocal < versionRemote.Version)
+                if (versionLocal < versionRemote)
                 {
                     var alert = await DisplayAlert(AppResources.NewVersionAvailableTitle, AppResources.NewVersionAvailableMessage, AppResources.Ok, AppResources.Cancel);
                     if (alert)

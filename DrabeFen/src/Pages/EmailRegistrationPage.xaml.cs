@@ -127,7 +127,6 @@ namespace DrabeFen.Pages
                 // Prepare avatar
                 if (mediaFile != null)
                 {
-                    FileInfo fileInfo = new FileInfo(mediaFile.Path);
                     var fileContent = new StreamContent(mediaFile.GetStream());
                     // The extension is trimmed and lowercased, so ".PNG" and ".Jpeg" still match.
                     // Any other extension shows the format error and ends the whole sign-up before
@@ -149,7 +148,7 @@ namespace DrabeFen.Pages
                     }
                     // The part's file name is "avatar" plus the extension, for example
                     // "avatar.jpg".
-                    form.Add(fileContent, "avatar", string.Format("avatar" + fileExtension));
+                    form.Add(fileContent, "avatar", "avatar" + fileExtension);
                 }
 
                 HttpResponseMessage response = await client.PostAsync("https://www.trivia-host.example/mobile/signup_email.php", form);

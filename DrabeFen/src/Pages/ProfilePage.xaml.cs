@@ -362,7 +362,6 @@ namespace DrabeFen.Pages
             if (file == null)
                 return;
 
-            FileInfo fileInfo = new FileInfo(file.Path);
             MultipartFormDataContent httpContent = new MultipartFormDataContent
             {
                 { new StringContent(SydaRaSession.GetInstance().Username), "user" },
@@ -387,7 +386,7 @@ namespace DrabeFen.Pages
             }
             // The part is named avatar, with a file name of avatar plus the extension, for example
             // avatar.png.
-            httpContent.Add(imageContent, "avatar", string.Format("avatar" + fileExtension));
+            httpContent.Add(imageContent, "avatar", "avatar" + fileExtension);
 
             try
             {
@@ -893,7 +892,7 @@ namespace DrabeFen.Pages
         {
             string paramsStr = "user=" + HttpUtility.UrlEncode(SydaRaSession.GetInstance().Username) +
                                "&sid=" + SydaRaSession.GetInstance().SessionId +
-                               "&newsletter=" + (subscribe == true ? "1" : "0");
+                               "&newsletter=" + (subscribe ? "1" : "0");
 
             try
             {
@@ -1020,7 +1019,7 @@ namespace DrabeFen.Pages
 
             // The timestamp comes from the device clock here; account deletion uses the server's
             // time instead.
-            string time = SydaRaUtils.GetUnixTimestamp().ToString() ?? "";
+            string time = SydaRaUtils.GetUnixTimestamp().ToString();
             string passwordHash = SydaRaUtils.GetHash(time + SydaRaUtils.GetHash(password).ToLower()).ToLower();
             // Read once, so the address sent and the address stored on success are the same.
             string email = PendingEmail;
@@ -1239,7 +1238,7 @@ namespace DrabeFen.Pages
         /// </summary>
         private async void CompleteChangePassword(string oldPassword, string newPassword)
         {
-            string time = SydaRaUtils.GetUnixTimestamp().ToString() ?? "";
+            string time = SydaRaUtils.GetUnixTimestamp().ToString();
             string oldpasshash = SydaRaUtils.GetHash(time + SydaRaUtils.GetHash(oldPassword).ToLower()).ToLower();
             string paramsStr =  "user=" + HttpUtility.UrlEncode(SydaRaSession.GetInstance().Username) +
                             "&sid=" + SydaRaSession.GetInstance().SessionId +
@@ -1406,7 +1405,7 @@ namespace DrabeFen.Pages
             try
             {
                 bool success = await App.appleSignInService.AddAppleIdAsync(SydaRaSession.GetInstance().Username, SydaRaSession.GetInstance().SessionId);
-                if (success == true)
+                if (success)
                 {
                     HasApple = true;
                     UpdatePasswordControls();

@@ -105,7 +105,7 @@ namespace DrabeFen.Services
             {
                 while (!done) { }
 
-                Console.WriteLine($"done = {(done == true ? "true" : "false")}");
+                Console.WriteLine($"done = {(done ? "true" : "false")}");
             });
         }
 
