@@ -91,9 +91,8 @@ namespace DrabeFen
 
             using HttpClient client = new HttpClient();
 
-            // pass holds the URL-encoded username, not the password, and becomes the user
-            // parameter.
-            string pass = HttpUtility.UrlEncode(username);
+            // The URL-encoded username becomes the user parameter.
+            string encodedUsername = HttpUtility.UrlEncode(username);
             // The hash is built in two stages. The password is hashed and lowercased, the time is
             // prefixed as decimal text, and the result is hashed and lowercased again. With time
             // 12345 and an inner hash abc, the outer input is 12345abc.
@@ -104,7 +103,7 @@ namespace DrabeFen
 
             // The query string is built by hand, and only the username and the party code are
             // URL-encoded.
-            string content = "user="+ pass + "&pass=" + hash + "&time=" + time;
+            string content = "user="+ encodedUsername + "&pass=" + hash + "&time=" + time;
 
             // Only a code of exactly four characters is appended as the code parameter.
             if (Entry_PartyCode.Text != null && Entry_PartyCode.Text.Length == 4)

@@ -383,8 +383,8 @@ namespace DrabeFen
 
             if (hasPermission)
             {
-                var mainPage = new QRCodePage(QRCode_Success, QRCode_Fail);
-                await Navigation.PushAsync(mainPage);
+                var qrCodePage = new QRCodePage(QRCode_Success, QRCode_Fail);
+                await Navigation.PushAsync(qrCodePage);
             }
         }
 

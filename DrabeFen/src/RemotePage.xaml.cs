@@ -90,26 +90,26 @@ namespace DrabeFen {
 
                 using HttpClient httpClient = new HttpClient(); //The client to handle the party logout.
                 //--
-                string mSessionId = SydaRaSession.GetInstance().SessionId;
-                string mSessionTeamCode = SydaRaSession.GetInstance().PartySession.PartyTeamCode;
-                string content = "sessionid=" + mSessionId + "&" + "sessionteamcode=" + mSessionTeamCode;
+                string sessionId = SydaRaSession.GetInstance().SessionId;
+                string sessionTeamCode = SydaRaSession.GetInstance().PartySession.PartyTeamCode;
+                string content = "sessionid=" + sessionId + "&" + "sessionteamcode=" + sessionTeamCode;
                 try {
-                    var dataObjects = await httpClient.GetAsync("https://www.app-backend.example/mobile/party_logout.php?" + content);
-                    string responseJoin = await dataObjects.Content.ReadAsStringAsync(); //Getting the page content of the PartyLogout call.
+                    var response = await httpClient.GetAsync("https://www.app-backend.example/mobile/party_logout.php?" + content);
+                    string responseString = await response.Content.ReadAsStringAsync(); //Getting the page content of the PartyLogout call.
                                                                                          //--
                     //Processing the received data.
-                    responseJoin = responseJoin.Replace("\n", ""); //Ignore end of lines.
+                    responseString = responseString.Replace("\n", ""); //Ignore end of lines.
                     // The reply is read as entries of the form key=value separated by ';', so a
                     // reply of "ok" alone marks the logout as done.
-                    string[] answers = responseJoin.Split(';');
+                    string[] answers = responseString.Split(';');
                     bool logoutDone = false;
-                    foreach (string answerDato in answers) {
-                        var array = answerDato.Split('=');
+                    foreach (string entry in answers) {
+                        var keyValue = entry.Split('=');
                         string error = "";
                         // Entries whose key is neither ERR nor ok are skipped.
-                        switch (array[0]) {
+                        switch (keyValue[0]) {
                         case "ERR":
-                            switch (array[1]) {
+                            switch (keyValue[1]) {
                             case "session":
                                 error = AppResources.Err_Session;
                                 break;
@@ -225,10 +225,10 @@ namespace DrabeFen {
                 // and callers cannot await the result.
                 Device.BeginInvokeOnMainThread(async () => {
                     try {
-                        var data = await client.GetAsync("https://www.app-backend.example/mobile/answer.php?" + getParams); //Asking the answer from the server.
-                        var response = await data.Content.ReadAsStringAsync();
-                        response = response.Replace("\n", ""); //Removing new lines
-                        var split = response.Split(';'); //Getting all possible answers
+                        var response = await client.GetAsync("https://www.app-backend.example/mobile/answer.php?" + getParams); //Asking the answer from the server.
+                        var responseString = await response.Content.ReadAsStringAsync();
+                        responseString = responseString.Replace("\n", ""); //Removing new lines
+                        var split = responseString.Split(';'); //Getting all possible answers
                         // A reply with fewer than four fields is ignored, and so are a failed
                         // request and fields that are not numbers (logged below); only the local
                         // two-second timer then unlocks the buttons.
@@ -254,8 +254,8 @@ namespace DrabeFen {
                                 };
                                 // The open answer is posted as multipart form data with the updated
                                 // team code, and the reply is only written to the console.
-                                data = await client.PostAsync("https://www.app-backend.example/mobile/openAnswerFromRemote.php?", formContent);
-                                Console.WriteLine("Open answer remote answered: " + await data.Content.ReadAsStringAsync());
+                                response = await client.PostAsync("https://www.app-backend.example/mobile/openAnswerFromRemote.php?", formContent);
+                                Console.WriteLine("Open answer remote answered: " + await response.Content.ReadAsStringAsync());
                             } else if (answerStatus == 2) { // (another team has reserved the open answer)
                                 await DisplayAlert(AppResources.OpenAnswerAnotherTeamHasReservedTitle, AppResources.OpenAnswerAnotherTeamHasReserved, AppResources.Ok);
                             }

@@ -1239,11 +1239,11 @@ namespace DrabeFen.Pages
         private async void CompleteChangePassword(string oldPassword, string newPassword)
         {
             string time = SydaRaUtils.GetUnixTimestamp().ToString();
-            string oldpasshash = SydaRaUtils.GetHash(time + SydaRaUtils.GetHash(oldPassword).ToLower()).ToLower();
+            string oldPasswordHash = SydaRaUtils.GetHash(time + SydaRaUtils.GetHash(oldPassword).ToLower()).ToLower();
             string paramsStr =  "user=" + HttpUtility.UrlEncode(SydaRaSession.GetInstance().Username) +
                             "&sid=" + SydaRaSession.GetInstance().SessionId +
                             "&time=" + time +
-                            "&oldhash=" + oldpasshash +
+                            "&oldhash=" + oldPasswordHash +
                             "&newhash=" + SydaRaUtils.GetHash(newPassword).ToLower();
 
             try

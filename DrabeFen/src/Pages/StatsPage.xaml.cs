@@ -84,17 +84,17 @@ namespace DrabeFen.Pages
 
                 foreach (string responseLine in responseLines)
                 {
-                    var p = responseLine.Split('=');
+                    var keyValue = responseLine.Split('=');
 
                     // Unrecognised keys are ignored, and a repeated key keeps its last value.
-                    switch(p[0])
+                    switch(keyValue[0])
                     {
                         // An ERR pair stops processing at once, even if stat pairs were already
                         // read; only "session" has its own message.
                         case "ERR":
                             string error = AppResources.Err_Unknown;
 
-                            switch(p[1])
+                            switch(keyValue[1])
                             {
                                 case "session":
                                     error = AppResources.Err_Session;
@@ -104,16 +104,16 @@ namespace DrabeFen.Pages
                             await DisplayAlert(AppResources.Error, error, AppResources.Ok);
                             return;
                         case "wins":
-                            games_won = int.Parse(p[1]);
+                            games_won = int.Parse(keyValue[1]);
                             break;
                         case "parties":
-                            games = int.Parse(p[1]);
+                            games = int.Parse(keyValue[1]);
                             break;
                         case "score":
-                            score = int.Parse(p[1]);
+                            score = int.Parse(keyValue[1]);
                             break;
                         case "position":
-                            position = int.Parse(p[1]);
+                            position = int.Parse(keyValue[1]);
                             break;
                     }
                 }

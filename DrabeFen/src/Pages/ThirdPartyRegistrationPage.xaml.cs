@@ -112,24 +112,24 @@ namespace DrabeFen.Pages
 				return;
 			}
 
-			String s;
+			String responseString;
 			try {
 				HttpClient httpClient = new HttpClient();
 				// The newsletter choice goes here as "1" or "0", but the Facebook sign-up request
 				// sends it as "yes" or "no".
 				HttpResponseMessage httpResponseMessage = await httpClient.GetAsync("https://www.trivia-app.example/mobile/check_username.php?username=" + HttpUtility.UrlEncode(username) + "&newsletter=" + (CheckBox_SubscribeNewsletter.IsChecked?"1":"0"));
-				s = await httpResponseMessage.Content.ReadAsStringAsync();
+				responseString = await httpResponseMessage.Content.ReadAsStringAsync();
 			} catch (Exception) {
 				await DisplayAlert(AppResources.Error, AppResources.Err_UnableToConnect, AppResources.Ok);
 				return;
 			}
 			// Newlines are removed so that "ok\n" matches; any body other than "ok" or "no" is
 			// reported as a connection failure.
-			s = s.Replace("\n", "");
-			if (s.Equals("no")) {
+			responseString = responseString.Replace("\n", "");
+			if (responseString.Equals("no")) {
 				await DisplayAlert(AppResources.Error, AppResources.Err_UsernameNotAvailable, AppResources.Ok);
 				return;
-			} else if (!s.Equals("ok")) {
+			} else if (!responseString.Equals("ok")) {
 				await DisplayAlert(AppResources.Error, AppResources.Err_UnableToConnect, AppResources.Ok);
 				return;
 			}
@@ -160,24 +160,24 @@ namespace DrabeFen.Pages
 						// sign up on the server and retrieve a session id
 						HttpClient httpClient = new HttpClient();
 						HttpResponseMessage httpResponseMessage = await httpClient.GetAsync("https://www.trivia-app.example/mobile/signup_facebook.php?username=" + HttpUtility.UrlEncode(username) + "&useprofilepicture=" + (CheckBox_UseProfilePicture.IsChecked?"yes":"no") + "&subscribenewsletter=" + (CheckBox_SubscribeNewsletter.IsChecked?"yes":"no") + "&facebookid=" + CrossFacebookClient.Current.ActiveUserId + "&token=" + CrossFacebookClient.Current.ActiveToken + "&language=" + CultureInfo.CurrentUICulture.TwoLetterISOLanguageName.ToLower());
-						String s = await httpResponseMessage.Content.ReadAsStringAsync();
+						String responseString = await httpResponseMessage.Content.ReadAsStringAsync();
 
 						// retrieve server result
-						s = s.Replace("\n", "");
+						responseString = responseString.Replace("\n", "");
 						// The reply is read as semicolon-separated key=value pairs, for example
 						// "sid=abc;" gives sid "abc". Keys other than ERR and sid are ignored.
-						String[] lines = s.Split(';');
+						String[] lines = responseString.Split(';');
 						string sid = null;
 
-						foreach (String l in lines) {
-							String[] tmp = l.Split('=');
+						foreach (String line in lines) {
+							String[] keyValue = line.Split('=');
 
-							switch(tmp[0]) {
+							switch(keyValue[0]) {
 								// The first ERR pair ends the sign-up; error codes not listed keep
 								// Err_Unknown.
 								case "ERR":
 									string? errorMessage = AppResources.Err_Unknown;
-									switch (tmp[1]) {
+									switch (keyValue[1]) {
 										case "connection":
 											errorMessage = AppResources.Err_Connection;
 											break;
@@ -207,7 +207,7 @@ namespace DrabeFen.Pages
 									return;
 
 								case "sid":
-									sid = tmp[1];
+									sid = keyValue[1];
 									break;
 							}
 						}

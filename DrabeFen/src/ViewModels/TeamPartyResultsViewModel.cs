@@ -53,12 +53,12 @@ namespace DrabeFen.ViewModels
                 string uriString = $"https://www.gameserver.example/mobile/get_team_party_results.php?{queryParams}";
                 json = await httpClient.GetStringAsync(uriString);
 
-                TeamPartyResultsModel obj = TeamPartyResultsModel.FromJson(json);
+                TeamPartyResultsModel resultsModel = TeamPartyResultsModel.FromJson(json);
 
-                NPartyResultsRetrieved += obj.Results.Length;
-                IsAllPartyResultsRetrieved = obj.IsCompleted;
+                NPartyResultsRetrieved += resultsModel.Results.Length;
+                IsAllPartyResultsRetrieved = resultsModel.IsCompleted;
 
-                resultsToAdd = obj.Results;
+                resultsToAdd = resultsModel.Results;
             }
             catch (Exception ex)
             {
